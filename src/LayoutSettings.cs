@@ -52,4 +52,13 @@ namespace TorroLix
             LocalStore.WriteFlatJson(LocalStore.SettingsPath, d);
         }
     }
+
+    /// <summary>
+    /// Values of LayoutSettings.Bentuk: round dots, or corner bars (ComboBox order: Bulat first).
+    /// </summary>
+    public static class LayoutForm
+    {
+        public const int Bulat = 1;
+        public const int PersegiPanjang = 2;
+    }
 }
