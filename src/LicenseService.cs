@@ -48,7 +48,7 @@ namespace TorroLix
 
     public static class LicenseService
     {
-        public const string BaseUrl = "https://license-api.example";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("TORROLIX_LICENSE_URL") ?? "https://license-api.example";
 
         /// <summary>
         /// One client is shared by every call and is created the first time the class is used.
