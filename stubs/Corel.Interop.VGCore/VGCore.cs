@@ -20,8 +20,6 @@ namespace Corel.Interop.VGCore
 
     public class Application
     {
-        private List<Shape> clipboard = new List<Shape>();
-
         public Application() { ActiveWindow = new Window(); }
 
         public Document ActiveDocument { get; private set; }
@@ -44,11 +42,7 @@ namespace Corel.Interop.VGCore
         /// <summary>The stand-in host keeps no UI preferences, so every value is unset.</summary>
         public object GetApplicationPreferenceValue(string SectionName, string PrefName) { return null; }
 
-        internal List<Shape> Clipboard
-        {
-            get { return clipboard; }
-            set { clipboard = value; }
-        }
+        internal List<Shape> Clipboard { get; set; } = new List<Shape>();
     }
 
     /// <summary>The document window; LayoutRunner reaches it through dynamic.</summary>
