@@ -1,6 +1,6 @@
 /*
  * Reads and writes one-level JSON without a JSON library. GetString does the main work: it finds
- * the first occurrence of the quoted key and skips to the colon. It then returns either the
+ * the first quoted key that a colon follows and skips to the colon. It then returns either the
  * unescaped string or the raw token up to a comma, closing brace or whitespace. GetBool and
  * ParseAll are built on GetString, while ParseIsoDate and ToIso convert dates to and from UTC
  * text. Escape is the writing side, used by LocalStore and LicenseService.
@@ -33,9 +33,11 @@ namespace TorroLix
         {
             if (string.IsNullOrEmpty(json) || string.IsNullOrEmpty(key)) return null;
             string pat = "\"" + key + "\"";
-            // Takes the first ordinal, case-sensitive match of the quoted key, wherever it appears
-            // in the text.
+            // Takes the first ordinal, case-sensitive match of the quoted key that a colon follows,
+            // so a string value equal to the key is skipped.
             int ki = json.IndexOf(pat, StringComparison.Ordinal);
+            while (ki >= 0 && !json.Substring(ki + pat.Length).TrimStart().StartsWith(":", StringComparison.Ordinal))
+                ki = json.IndexOf(pat, ki + 1, StringComparison.Ordinal);
             if (ki < 0) return null;
             int i = json.IndexOf(':', ki + pat.Length);
             if (i < 0) return null;
@@ -57,6 +59,12 @@ namespace TorroLix
                         if (n == 'n') { sb.Append('\n'); i += 2; continue; }
                         if (n == 't') { sb.Append('\t'); i += 2; continue; }
                         if (n == 'r') { sb.Append('\r'); i += 2; continue; }
+                        if (n == 'b') { sb.Append('\b'); i += 2; continue; }
+                        if (n == 'f') { sb.Append('\f'); i += 2; continue; }
+                        int u;
+                        if (n == 'u' && i + 6 <= json.Length && int.TryParse(json.Substring(i + 2, 4),
+                                NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out u))
+                        { sb.Append((char)u); i += 6; continue; }
                         sb.Append(n); i += 2; continue;
                     }
                     if (c == '"') return sb.ToString();
@@ -90,8 +98,8 @@ namespace TorroLix
             int i = 0;
             while (i < json.Length)
             {
-                // Every quoted run is tried as a key and kept only when GetString finds a value
-                // after it, so string values are tested as keys too.
+                // Every quoted run is tried as a key and kept only when GetString finds it as a
+                // key with a value, so a string value adds nothing unless it also names a key.
                 int k1 = json.IndexOf('"', i);
                 if (k1 < 0) break;
                 int k2 = json.IndexOf('"', k1 + 1);

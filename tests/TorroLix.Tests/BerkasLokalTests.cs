@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -112,6 +113,9 @@ namespace TorroLix.Tests
             Assert.Equal("12", FlatJson.GetString(json, "n"));
             Assert.Null(FlatJson.GetString(json, "hilang"));
             Assert.True(FlatJson.GetBool(json, "hilang", true));
+            // A string value equal to a key's name is not that key, and is no key itself.
+            var d = FlatJson.ParseAll("{\"a\": \"b\", \"c\": \"d\", \"b\": \"e\"}");
+            Assert.Equal(new[] { "a=b", "b=e", "c=d" }, d.Select(kv => kv.Key + "=" + kv.Value).OrderBy(x => x));
         }
 
         [Fact]
