@@ -60,10 +60,9 @@ namespace TorroLix
                 unitDiubah = true;
 
                 tahap = "pengaturan lembar";
-                // ReadPageSize normalises the page size to millimetres at one decimal, so a
-                // reported 8.27 becomes 210.1.
-                double sW = ReadPageSize(aktif.SizeWidth);
-                double sH = ReadPageSize(aktif.SizeHeight);
+                // ReadPageSize rounds the page size, already in millimetres, to one decimal.
+                double sW = ReadPageSize(aktif.SizeWidth, cdrUnit.cdrMillimeter);
+                double sH = ReadPageSize(aktif.SizeHeight, cdrUnit.cdrMillimeter);
                 // A negative gap, margin or mark size is clamped to zero, and the mark inset patJ
                 // is raised to at least 1 mm. Any shape style other than 2 is treated as 1.
                 double gap = Math.Max(0, st.GapMm);
@@ -344,8 +343,8 @@ namespace TorroLix
         }
 
         /// <summary>
-        /// Reads the active page size with the same inch-to-mm conversion as Run, but in whatever
-        /// unit the document currently uses. It returns false when there is no page, when a size is
+        /// Reads the active page size in millimetres, in whatever unit the document currently uses
+        /// (see ReadPageSize). It returns false when there is no page, when a size is
         /// not positive, or on any exception; both outputs are 0 when there is no page or when an
         /// exception occurs.
         /// </summary>
@@ -356,19 +355,20 @@ namespace TorroLix
             {
                 Page p = doc.ActivePage;
                 if (p == null) return false;
-                sW = ReadPageSize(p.SizeWidth);
-                sH = ReadPageSize(p.SizeHeight);
+                sW = ReadPageSize(p.SizeWidth, doc.Unit);
+                sH = ReadPageSize(p.SizeHeight, doc.Unit);
                 return sW > 0 && sH > 0;
             }
             catch { return false; }
         }
 
-        private static double ReadPageSize(double raw)
+        private static double ReadPageSize(double raw, cdrUnit unit)
         {
-            // Values under 100 are treated as inches and multiplied by 25.4, and larger values as
-            // millimetres. The result is rounded half up to 0.1 mm: 11.69 in gives 296.926, which
-            // becomes 296.9 mm, and 210 stays 210.
-            double mm = raw < 100 ? raw * 25.4 : raw;
+            // A value in millimetres is kept; in any other unit, values under 100 are treated as
+            // inches and multiplied by 25.4, and larger values as millimetres. The result is
+            // rounded half up to 0.1 mm: 11.69 in gives 296.926, which becomes 296.9 mm, and 210
+            // stays 210.
+            double mm = raw < 100 && unit != cdrUnit.cdrMillimeter ? raw * 25.4 : raw;
             return Math.Floor(mm * 10 + 0.5) / 10;
         }
 

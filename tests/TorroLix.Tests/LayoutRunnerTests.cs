@@ -55,6 +55,25 @@ namespace TorroLix.Tests
         }
 
         [Fact]
+        public void LembarDiBawah100MmTetapDalamMm()
+        {
+            var app = new Application();
+            Document doc = DokumenA4(app, out Layer layer);
+            doc.ActivePage.SizeWidth = 90;
+            doc.ActivePage.SizeHeight = 60;
+            Assert.True(LayoutRunner.TryGetSheetSize(doc, out double w, out double h));
+            Assert.Equal(new[] { 90.0, 60.0 }, new[] { w, h });
+            var designs = new List<LayoutDesign> { new LayoutDesign { Template = layer.CreateRectangle2(0, 0, 20, 20), W = 20, H = 20, IsFiller = true } };
+
+            LayoutReport rep = LayoutRunner.Run(app, doc, designs, new LayoutSettings());
+
+            Assert.True(rep.Success, rep.Message);
+            Assert.Equal(6, rep.TotalMade);
+            Assert.Equal(90, doc.Pages[2].SizeWidth);
+            Assert.Equal(60, doc.Pages[2].SizeHeight);
+        }
+
+        [Fact]
         public void BeberapaDesainBerlanjutKeLembarKedua()
         {
             var app = new Application();
