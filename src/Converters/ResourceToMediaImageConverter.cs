@@ -1,8 +1,8 @@
 /*
  * Turns a resource name bound in WPF into a BitmapSource from the bitmaps in the assembly's
  * TorroLix.Properties.Resources. GetBitmap looks up the name with a fixed culture. Convert copies
- * the bitmap, gets a GDI handle from the copy and builds a WPF image from that handle. A null
- * value or an unknown name gives null, and converting back is not supported.
+ * the bitmap, gets a GDI handle from the copy, builds a WPF image from that handle and deletes
+ * the handle. A null value or an unknown name gives null, and converting back is not supported.
  */
 using System;
 using System.Drawing;
@@ -36,11 +36,15 @@ namespace TorroLix.Converters
                 System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                 hBitmap, IntPtr.Zero, Int32Rect.Empty,
                 BitmapSizeOptions.FromEmptyOptions());
-            // The returned image is built from the handle, so the copy is disposed before
-            // returning.
+            // The returned image holds its own copy of the pixels, so the handle is deleted and
+            // the copy disposed before returning.
+            DeleteObject(hBitmap);
             bmp.Dispose();
             return returnSource;
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
