@@ -171,7 +171,7 @@ namespace TorroLix
                     if (s3.Qty <= 0)
                     {
                         // Tidak muat sama sekali di lembar ini
-                        if (kosong) { sisa = 0; break; } // ukuran lebih besar dari lembar
+                        if (kosong || (asN.Qty <= 0 && asP.Qty <= 0)) { sisa = 0; break; } // ukuran lebih besar dari lembar
 
                         // Lembar isi, desain lanjut di lembar berikutnya
                         lembarHasil += 1;
