@@ -269,24 +269,25 @@ namespace TorroLix
             if (ph + g > 0) rowsNormal = (long)Math.Floor((wh + g) / (ph + g));
             if (ph + g > 0) colsPutar = (long)Math.Floor((ww + g) / (ph + g));
             if (pw + g > 0) rowsPutar = (long)Math.Floor((wh + g) / (pw + g));
-            long cols;
+            long cols, rows;
             double bpw, bph;                   // lebar-tinggi kotak setelah (kalau perlu) diputar
             // Rotation wins only when strictly more pieces fit; on a tie the normal orientation
             // stays. Example: cut area 200x280, gap 3 and piece 50x30 give 3x8=24 normal and
             // 6x5=30 rotated, so cells are drawn 30x50.
             if (colsPutar * rowsPutar > colsNormal * rowsNormal)
             {
-                cols = colsPutar;
+                cols = colsPutar; rows = rowsPutar;
                 bpw = ph; bph = pw;
             }
             else
             {
-                cols = colsNormal;
+                cols = colsNormal; rows = rowsNormal;
                 bpw = pw; bph = ph;
             }
 
             long qty = JumlahAktif();
             long tampil = qty > 60 ? 60 : qty;         // sample grid max 60 kotak
+            if (tampil > cols * rows) tampil = cols * rows;   // satu lembar saja
             PosisiLembar();
 
             // All pooled cells and bands are hidden first, so leftovers from a larger count or
@@ -299,7 +300,7 @@ namespace TorroLix
                 // kisi ditengahkan mendatar di area potong efektif, mulai dari batas atasnya
                 double x0 = ox + (ww - (cols * bpw + (cols - 1) * g)) / 2.0;
                 // Cells fill left to right, cols per row, and each row steps down by piece height
-                // plus gap; the column count is the only limit.
+                // plus gap, up to the rows that fit the cut area.
                 for (long n = 0; n < tampil; n++)
                 {
                     long c = n % cols, r = n / cols;
