@@ -64,12 +64,13 @@ namespace TorroLix
                 double sW = ReadPageSize(aktif.SizeWidth, cdrUnit.cdrMillimeter);
                 double sH = ReadPageSize(aktif.SizeHeight, cdrUnit.cdrMillimeter);
                 // A negative gap, margin or mark size is clamped to zero, and the mark inset patJ
-                // is raised to at least 1 mm. Any shape style other than 2 is treated as 1.
+                // is raised to at least 1 mm. Any shape style other than PersegiPanjang is
+                // treated as Bulat.
                 double gap = Math.Max(0, st.GapMm);
                 double mrg = Math.Max(0, st.MarginMm);
                 double patD = Math.Max(0, st.PatokMm);
                 double patJ = st.PatokJarakMm < 1 ? 1 : st.PatokJarakMm;
-                int bentuk = st.Bentuk == 2 ? 2 : 1;
+                int bentuk = st.Bentuk == LayoutForm.PersegiPanjang ? LayoutForm.PersegiPanjang : LayoutForm.Bulat;
                 if (sW <= 0 || sH <= 0)
                     return Fail(report, "Ukuran lembar tidak valid.");
                 // Usable area inside the margins: a 210 × 297 sheet with a 10 mm margin leaves 190
@@ -281,10 +282,10 @@ namespace TorroLix
                 if (adaPutar)
                     sb.Append("\nSebagian desain diputar 90 derajat supaya muat lebih rapat.");
                 // The mark note follows GambarPatokan: nothing when patD is 0, otherwise the
-                // corner-bar wording for style 2 or the dot wording with its size.
+                // corner-bar wording for PersegiPanjang or the dot wording with its size.
                 if (patD > 0)
                 {
-                    if (bentuk == 2)
+                    if (bentuk == LayoutForm.PersegiPanjang)
                         sb.Append("\nPatokan siku cutting (garis 1 pt) dibuat di 4 sudut tiap lembar, digrup jadi satu.");
                     else
                         sb.Append("\nTitik patokan cutting ").Append(LayoutEngine.FmtMm(patD))
@@ -706,9 +707,9 @@ namespace TorroLix
 
         /// <summary>
         /// Draws black registration marks inset patJ from each sheet edge and then groups them; a
-        /// patD of 0 draws nothing. Style 2 draws two 10 × 0.35 mm bars per corner forming an L
-        /// whose outer edges lie at patJ, so patD only switches it on. For example, patJ 5 puts the
-        /// bottom-left vertical bar over x 5–5.35 and y 5–15. Style 1 draws four circles of
+        /// patD of 0 draws nothing. PersegiPanjang draws two 10 × 0.35 mm bars per corner forming
+        /// an L whose outer edges lie at patJ, so patD only switches it on. For example, patJ 5 puts
+        /// the bottom-left vertical bar over x 5–5.35 and y 5–15. Bulat draws four circles of
         /// diameter patD centred patJ from both edges.
         /// </summary>
         private static void GambarPatokan(Application app, Page pg,
@@ -720,7 +721,7 @@ namespace TorroLix
             Color hitam = null;
             try { hitam = app.CreateRGBColor(0, 0, 0); } catch { }
 
-            if (bentuk == 2)
+            if (bentuk == LayoutForm.PersegiPanjang)
             {
                 double L = 10;
                 double T = 0.35;

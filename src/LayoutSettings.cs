@@ -16,7 +16,7 @@ namespace TorroLix
         public double MarginMm = 5;
         public double PatokMm = 5;
         public double PatokJarakMm = 10;
-        public int Bentuk = 1;
+        public int Bentuk = LayoutForm.Bulat;
 
         public static LayoutSettings Load()
         {
@@ -33,8 +33,9 @@ namespace TorroLix
                 if (d.ContainsKey("patokan") && double.TryParse(d["patokan"], NumberStyles.Any, CultureInfo.InvariantCulture, out v)) s.PatokMm = v;
                 if (d.ContainsKey("patokanJarak") && double.TryParse(d["patokanJarak"], NumberStyles.Any, CultureInfo.InvariantCulture, out v)) s.PatokJarakMm = v;
                 int bv;
-                // Only 1 or 2 are accepted; any other number keeps the default of 1.
-                if (d.ContainsKey("bentuk") && int.TryParse(d["bentuk"], out bv) && (bv == 1 || bv == 2)) s.Bentuk = bv;
+                // Only Bulat or PersegiPanjang are accepted; any other number keeps the default,
+                // Bulat.
+                if (d.ContainsKey("bentuk") && int.TryParse(d["bentuk"], out bv) && (bv == LayoutForm.Bulat || bv == LayoutForm.PersegiPanjang)) s.Bentuk = bv;
             }
             catch { }
             return s;
