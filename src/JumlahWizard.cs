@@ -343,7 +343,7 @@ namespace TorroLix
             for (int i = 0; i < n; i++)
             {
                 long q = JumlahDesain(i);
-                if (q > 0) totalLuas += (double)q * designs[i].W * designs[i].H;
+                if (q > 0) totalLuas += q * designs[i].W * designs[i].H;
             }
             // No bands are drawn when every count is 0; this also avoids dividing by zero below.
             if (totalLuas <= 0) return;
@@ -354,7 +354,7 @@ namespace TorroLix
             {
                 long q = JumlahDesain(i);
                 if (q <= 0) continue;         // desain yang dihapus tidak dapat pita
-                double tinggiPita = (double)q * designs[i].W * designs[i].H / totalLuas * wh * skP;
+                double tinggiPita = q * designs[i].W * designs[i].H / totalLuas * wh * skP;
                 if (tinggiPita < 11) tinggiPita = 11;
 
                 // slot counts only the bands drawn, while i keeps the design number, so colours
