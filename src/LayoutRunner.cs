@@ -767,11 +767,8 @@ namespace TorroLix
                     if (pg.Parent is Document)
                     {
                         ShapeRange sr = new ShapeRange();
-                        if (sr != null)
-                        {
-                            foreach (Shape s in kumpul) sr.Add(s);
-                            grupObj = sr.Group();
-                        }
+                        foreach (Shape s in kumpul) sr.Add(s);
+                        grupObj = sr.Group();
                     }
                 }
                 catch { grupObj = null; }
@@ -780,11 +777,8 @@ namespace TorroLix
                     try
                     {
                         ShapeRange sr2 = new ShapeRange();
-                        if (sr2 != null)
-                        {
-                            foreach (Shape s in kumpul) sr2.Add(s);
-                            grupObj = sr2.Group();
-                        }
+                        foreach (Shape s in kumpul) sr2.Add(s);
+                        grupObj = sr2.Group();
                     }
                     catch { grupObj = null; }
                 }
