@@ -157,18 +157,18 @@ namespace TorroLix
                     double ph = putar ? wArr[n] : hArr[n];
                     // The real placement does not wrap: it takes only what fits below kaki on this
                     // sheet, and the other orientation is tried if this one places nothing.
-                    SimResult s3 = SimBlok(kaki, pw, ph, gap, sW, sH, mrg, sisa, false);
-                    if (s3.Qty <= 0)
+                    SimResult blok = SimBlok(kaki, pw, ph, gap, sW, sH, mrg, sisa, false);
+                    if (blok.Qty <= 0)
                     {
                         pw = putar ? wArr[n] : hArr[n];
                         ph = putar ? hArr[n] : wArr[n];
-                        s3 = SimBlok(kaki, pw, ph, gap, sW, sH, mrg, sisa, false);
+                        blok = SimBlok(kaki, pw, ph, gap, sW, sH, mrg, sisa, false);
                     }
 
                     // A design that fits nowhere on an empty sheet is dropped without adding a
                     // sheet; otherwise a new sheet is opened and the same remaining count is tried
                     // again.
-                    if (s3.Qty <= 0)
+                    if (blok.Qty <= 0)
                     {
                         // Tidak muat sama sekali di lembar ini
                         if (kosong || (asN.Qty <= 0 && asP.Qty <= 0)) { sisa = 0; break; } // ukuran lebih besar dari lembar
@@ -180,10 +180,10 @@ namespace TorroLix
                         continue;
                     }
 
-                    sisa -= s3.Qty;
+                    sisa -= blok.Qty;
                     // Example: 8 rows of 30 mm with gap 3 starting at kaki 5 move kaki to
                     // 5+261+3=269.
-                    kaki += s3.Rows * ph + (s3.Rows - 1) * gap + gap;
+                    kaki += blok.Rows * ph + (blok.Rows - 1) * gap + gap;
                     kosong = false;
                 }
             }
