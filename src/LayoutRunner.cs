@@ -388,11 +388,11 @@ namespace TorroLix
             // and the column count of each row.
             if (perlu < 0)
             {
-                LayoutEngine.SimResult tidak = LayoutEngine.SimBlok(yCursor, dW, dH, gap,
+                LayoutEngine.SimResult normal = LayoutEngine.SimBlok(yCursor, dW, dH, gap,
                     sW, sH, mrg, perlu, false);
-                LayoutEngine.SimResult ya = LayoutEngine.SimBlok(yCursor, dH, dW, gap, sW, sH, mrg,
+                LayoutEngine.SimResult diputar = LayoutEngine.SimBlok(yCursor, dH, dW, gap, sW, sH, mrg,
                     perlu, false);
-                if (ya.Qty > tidak.Qty) pakaiPutar = true;
+                if (diputar.Qty > normal.Qty) pakaiPutar = true;
                 pw = pakaiPutar ? dH : dW; ph = pakaiPutar ? dW : dH;
                 LayoutEngine.SimResult fin = LayoutEngine.SimBlok(yCursor, pw, ph, gap, sW, sH, mrg,
                     perlu, false);
